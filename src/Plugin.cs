@@ -51,7 +51,7 @@ namespace FoodCategories
         if (Environment.GetEnvironmentVariable("FOOD_CATEGORIES_MANUAL_TEST") == "1")
             StartCoroutine(PrepareManualTest());
     }
-    private void OnDestroy() => Harmony.UnpatchSelf();
+    private void OnDestroy() => Harmony.UnpatchAll(Id);
     private static void TestCarryWeightPostfix(ref float __result)
     {
         if (Environment.GetEnvironmentVariable("FOOD_CATEGORIES_MANUAL_TEST") == "1") __result = 100000f;
