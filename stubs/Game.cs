@@ -22,7 +22,7 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-public class Piece : MonoBehaviour
+public class Piece
 {
     public class Requirement { public ItemDrop m_resItem; public int m_amount = 1; }
 }
