@@ -317,6 +317,8 @@ namespace FoodCategories
         // A row's visibility depends on whether the same Entry object is in the visible list.
         // Entries are rebuilt on each call, so this comparison only works within one call.
         foreach (Entry entry in entries) entry.Element.SetActive(visible.Contains(entry));
+        // Rows destroyed by a native list rebuild lose their baselines.
+        foreach (RectTransform gone in OriginalRowPositions.Keys.Where(key => !key).ToList()) { OriginalRowPositions.Remove(gone); OriginalRowSizes.Remove(gone); }
         for (int i = 0; i < visible.Count; i++)
         {
             RectTransform row = visible[i].Element.GetComponent<RectTransform>();
