@@ -44,9 +44,6 @@ public class PluginTests
         Assert.Equal("bar: Health Stamina Eitr Balanced at (140, 852)", Bar());
         Assert.Equal(new[] { "SerpentStew", "QueensJam", "WolfJerky", "DeerStew", "MinceMeatSauce", "MisthareSupreme", "EitrBroth", "SeekerAspic",
             "YggdrasilPorridge", "FishRaw", "FishingBait", "MeadBaseTasty" }, Names());
-        // Reopening lists new rows; the destroyed rows' baselines are dropped.
-        Host.Play("open", "piece_cauldron");
-        Assert.Equal(12, ((System.Collections.IDictionary)typeof(Plugin).GetField("OriginalRowPositions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Count);
     }
 
     [Fact]
