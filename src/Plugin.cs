@@ -146,7 +146,7 @@ namespace FoodCategories
         yield return new WaitForSecondsRealtime(1f);
         object shelter = AccessTools.Method(typeof(Player), "IsUnderRoof")?.Invoke(player, null);
         Logger.LogInfo("Food Categories test shelter check: player under roof=" + (shelter ?? "unavailable") + ", table distance=" + Vector3.Distance(player.transform.position, table));
-        var recipeAudit = ObjectDB.instance.m_recipes.Select(recipe => recipe?.m_item?.m_itemData).Where(item => item != null).Where((Func<ItemDrop.ItemData,bool>)IsFood).GroupBy((Func<ItemDrop.ItemData,FoodFilter>)Classify).OrderBy(group => group.Key).Select(group => group.Key + "=" + group.Count());
+        var recipeAudit = ObjectDB.instance.m_recipes.Select(recipe => recipe?.m_item?.m_itemData).Where(item => item != null).Where(IsFood).GroupBy(Classify).OrderBy(group => group.Key).Select(group => group.Key + "=" + group.Count());
         Logger.LogInfo("Food Categories recipe audit: " + string.Join(", ", recipeAudit));
         foreach (GameObject prefab in ObjectDB.instance.m_items)
         {
@@ -600,7 +600,7 @@ namespace FoodCategories
         // m_availableRecipes is read by reflection, with each element's Recipe, ItemData and
         // InterfaceElement properties looked up by name. If the field is missing, the result is
         // empty.
-        if (field?.GetValue(gui) is not System.Collections.IEnumerable values) yield break;
+        if (field?.GetValue(gui) is not IEnumerable values) yield break;
         foreach (object value in values)
         {
             if (value == null) continue;
@@ -619,7 +619,7 @@ namespace FoodCategories
                 {
                     string key = item.m_shared.m_name;
                     // Each item name is logged only once per session through AuditedRows.
-                    if (!string.IsNullOrEmpty(key) && AuditedRows.Add(key)) UnityEngine.Debug.Log("Food Categories actual row: " + key + "=" + Classify(item) + " HP=" + item.m_shared.m_food + " stamina=" + item.m_shared.m_foodStamina + " eitr=" + item.m_shared.m_foodEitr + "; recipe data=" + original.m_shared.m_food + "/" + original.m_shared.m_foodStamina + "/" + original.m_shared.m_foodEitr);
+                    if (!string.IsNullOrEmpty(key) && AuditedRows.Add(key)) Debug.Log("Food Categories actual row: " + key + "=" + Classify(item) + " HP=" + item.m_shared.m_food + " stamina=" + item.m_shared.m_foodStamina + " eitr=" + item.m_shared.m_foodEitr + "; recipe data=" + original.m_shared.m_food + "/" + original.m_shared.m_foodStamina + "/" + original.m_shared.m_foodEitr);
                 }
                 yield return new Entry { Recipe = recipe, Item = item, Element = element };
             }
