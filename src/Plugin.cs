@@ -216,8 +216,7 @@ namespace FoodCategories
         WearNTear wear = clone.GetComponent<WearNTear>();
         // Sets the no-support flag on spawned pieces. If the piece has no WearNTear component,
         // wear is null.
-        var noSupport = AccessTools.Field(typeof(WearNTear), "m_noSupportWear");
-        noSupport?.SetValue(wear, true);
+        AccessTools.Field(typeof(WearNTear), "m_noSupportWear")?.SetValue(wear, true);
         return clone;
     }
 
@@ -596,11 +595,10 @@ namespace FoodCategories
 
     private static IEnumerable<Entry> Entries(InventoryGui gui)
     {
-        var field = AccessTools.Field(typeof(InventoryGui), "m_availableRecipes");
         // m_availableRecipes is read by reflection, with each element's Recipe, ItemData and
         // InterfaceElement properties looked up by name. If the field is missing, the result is
         // empty.
-        if (field?.GetValue(gui) is not IEnumerable values) yield break;
+        if (AccessTools.Field(typeof(InventoryGui), "m_availableRecipes")?.GetValue(gui) is not IEnumerable values) yield break;
         foreach (object value in values)
         {
             if (value == null) continue;
