@@ -176,9 +176,9 @@ namespace FoodCategories
         Logger.LogInfo("Food Categories manual test Mead recipes unlocked: " + string.Join(", ", recipes.Where(recipe => IsMead(recipe.m_item.m_itemData)).Select(recipe => recipe.m_item.name)));
         Logger.LogInfo("Food Categories manual test Mead station requirements: " + string.Join(" | ", recipes.Where(recipe => IsMead(recipe.m_item.m_itemData)).Select(recipe => recipe.m_item.name + " station=" + RecipeStationName(recipe) + " level=" + AccessTools.Field(typeof(Recipe), "m_minStationLevel")?.GetValue(recipe))));
         CraftingStation[] stations = FindObjectsByType<CraftingStation>(FindObjectsSortMode.None);
-        CraftingStation station = stations.Where(candidate => candidate && candidate.gameObject.name.IndexOf("meadcauldron", StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(candidate => Vector3.Distance(candidate.transform.position, meadKitchen)).FirstOrDefault();
+        CraftingStation meadStation = stations.Where(candidate => candidate && candidate.gameObject.name.IndexOf("meadcauldron", StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(candidate => Vector3.Distance(candidate.transform.position, meadKitchen)).FirstOrDefault();
         CraftingStation cauldron = stations.Where(candidate => candidate && candidate.gameObject.name.IndexOf("cauldron", StringComparison.OrdinalIgnoreCase) >= 0 && candidate.gameObject.name.IndexOf("meadcauldron", StringComparison.OrdinalIgnoreCase) < 0).OrderBy(candidate => Vector3.Distance(candidate.transform.position, kitchen)).FirstOrDefault();
-        CraftingStation activeStation = station ? station : cauldron;
+        CraftingStation activeStation = meadStation ? meadStation : cauldron;
         if (activeStation)
         {
             Vector3 next = activeStation.transform.position - activeStation.transform.forward * 1.4f;
@@ -203,7 +203,7 @@ namespace FoodCategories
             }
             List<string> meadRows = Entries(gui).Where(entry => IsMead(entry.Item)).Select(entry => entry.Item.m_dropPrefab ? entry.Item.m_dropPrefab.name : entry.Item.m_shared.m_name).ToList();
             TestLog?.LogInfo("TEST visible Mead rows=" + meadRows.Count + ": " + string.Join(", ", meadRows));
-            TestLog?.LogInfo("TEST ready: " + (station ? "Mead Cauldron" : "Cauldron fallback") + " menu requested (visible=" + (gui.m_inventoryRoot && gui.m_inventoryRoot.gameObject.activeInHierarchy) + ", recipes=" + Entries(gui).Count() + "); player is " + Vector3.Distance(player.transform.position, activeStation.transform.position) + "m from station; fire pit beneath Mead Cauldron and Food Preparation Table under a roof nearby.");
+            TestLog?.LogInfo("TEST ready: " + (meadStation ? "Mead Cauldron" : "Cauldron fallback") + " menu requested (visible=" + (gui.m_inventoryRoot && gui.m_inventoryRoot.gameObject.activeInHierarchy) + ", recipes=" + Entries(gui).Count() + "); player is " + Vector3.Distance(player.transform.position, activeStation.transform.position) + "m from station; fire pit beneath Mead Cauldron and Food Preparation Table under a roof nearby.");
         }
         else Logger.LogWarning("TEST could not find a Cauldron or Mead Cauldron.");
     }
@@ -419,17 +419,17 @@ namespace FoodCategories
         Vector2 panelScreen = RectTransformUtility.WorldToScreenPoint(cameraUsed, panelCorners[1]);
         // Converts the bar width from canvas units to screen pixels so it can sit just left of the
         // crafting panel's top-left corner.
-        float tabRightEdge = bar.Root.rect.width * guiCanvasRoot.scaleFactor;
+        float barScreenWidth = bar.Root.rect.width * guiCanvasRoot.scaleFactor;
         // Screen-space target: 2 px left of the panel edge and 58 px below the list's top-left
         // corner.
-        Vector2 screen = new Vector2(panelScreen.x - tabRightEdge - 2f, listScreen.y - 58f);
+        Vector2 screen = new Vector2(panelScreen.x - barScreenWidth - 2f, listScreen.y - 58f);
         RectTransform repair = FindRepairRect(gui);
         if (repair)
         {
-            Vector3[] c = new Vector3[4]; repair.GetWorldCorners(c);
+            Vector3[] repairCorners = new Vector3[4]; repair.GetWorldCorners(repairCorners);
             // When a repair button exists, the bar is placed 8 px below its bottom-left corner
             // instead.
-            screen.y = RectTransformUtility.WorldToScreenPoint(cameraUsed, c[0]).y - 8f;
+            screen.y = RectTransformUtility.WorldToScreenPoint(cameraUsed, repairCorners[0]).y - 8f;
         }
         // Keeps the bar on screen vertically. The lower bound is the bar height plus 4 because the
         // pivot is at the top.
@@ -723,11 +723,11 @@ namespace FoodCategories
             // happens only when no name is available at all.
             if (active || names.Any(candidate => !string.IsNullOrWhiteSpace(candidate))) return false;
             // Some native UI paths do not expose the station name; infer it from the listed food recipes.
-            bool foodOnly = entries.Any(entry => IsFood(entry.Item) && BelongsToStation(entry.Recipe, true));
-            bool individualCookedFood = entries.Any(entry => IsFood(entry.Item) && BelongsToStation(entry.Recipe, false));
+            bool preparationFood = entries.Any(entry => IsFood(entry.Item) && BelongsToStation(entry.Recipe, true));
+            bool cauldronFood = entries.Any(entry => IsFood(entry.Item) && BelongsToStation(entry.Recipe, false));
             // Recipes are assumed to be for the preparation station only if no cauldron food is
             // listed; a mix counts as a cauldron.
-            if (foodOnly || individualCookedFood) { preparationStation = foodOnly && !individualCookedFood; return true; }
+            if (preparationFood || cauldronFood) { preparationStation = preparationFood && !cauldronFood; return true; }
             return false;
         }
         return true;
